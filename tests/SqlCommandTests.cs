@@ -1,0 +1,129 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The SQL Server stand-in of stubs/, started once for the tests of the database commands.</summary>
+    public sealed class SqlServerStandIn : IDisposable
+    {
+        public readonly string strDataFolder = Path.Combine(Run.TempFolder(), "data");
+        readonly Process process;
+        public readonly string strServer;
+
+        public SqlServerStandIn()
+        {
+            process = Run.Stub(out int port, "sql", "sa", "secret", strDataFolder, "15.0.2000.5");
+            strServer = "127.0.0.1," + port;
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+        }
+    }
+
+    public class SqlCommandTests : IClassFixture<SqlServerStandIn>
+    {
+        readonly SqlServerStandIn server;
+        readonly string strFolder = Run.TempFolder();
+
+        public SqlCommandTests(SqlServerStandIn server)
+        {
+            this.server = server;
+        }
+
+        string StatusFile => Path.Combine(strFolder, "status.txt");
+
+        string[] PingServer(string strCommand, params string[] args)
+        {
+            File.Delete(StatusFile);
+            return Run.Mono("PingServer", StatusFile, null, new[] { strCommand, server.strServer, "sa", "secret" }.Concat(args).ToArray());
+        }
+
+        string Script(string strName, string strText)
+        {
+            string strFile = Path.Combine(strFolder, strName);
+            Directory.CreateDirectory(Path.GetDirectoryName(strFile));
+            File.WriteAllText(strFile, strText);
+            return strFile;
+        }
+
+        /// <summary>A versions folder with 1.0, which makes InstallSettings with a row, and a view.</summary>
+        string VersionsFolder()
+        {
+            Script("versions/1.0/Tables/InstallSettings.sql", "CREATE TABLE InstallSettings (sServerVersion nvarchar(20))\nGO\nINSERT INTO InstallSettings VALUES ('1.0')\nGO\n");
+            Script("versions/1.0/sp_RTM/vSettings.sql", "CREATE VIEW vSettings AS SELECT sServerVersion FROM InstallSettings\nGO\n");
+            return Path.Combine(strFolder, "versions");
+        }
+
+        [Fact]
+        public void TestConnectionChecksLoginAndPassword()
+        {
+            Assert.Equal(new[] { "connstatus=true" }, PingServer("testconnection", StatusFile));
+            File.Delete(StatusFile);
+            Assert.Equal(new[] { "connstatus=false" }, Run.Mono("PingServer", StatusFile, null, "testconnection", server.strServer, "sa", "wrong", StatusFile));
+
+            using (Process noPassword = Run.Stub(out int port, "sql", "installer", "", Path.Combine(strFolder, "data"), "15.0.2000.5"))
+            {
+                File.Delete(StatusFile);
+                Assert.Equal(new[] { "connstatus=true" }, Run.Mono("PingServer", StatusFile, null, "testconnection", "127.0.0.1," + port, "installer", StatusFile));
+                noPassword.Kill();
+            }
+        }
+
+        [Fact]
+        public void CreateDatabaseRunsEveryVersionFolderAndGoesOnAfterAFailingBatch()
+        {
+            string strVersions = VersionsFolder();
+            Directory.CreateDirectory(Path.Combine(strVersions, "1.1", "sp_RTM"));
+            Script("versions/1.1/Tables/Users.sql", "CREATE TABLE Users (sName nvarchar(20))\nGO\nno such statement\nGO\nUPDATE InstallSettings SET sServerVersion = '1.1'\nGO\n");
+            string[] aLines = PingServer("createdatabase", Script("create.sql", "CREATE DATABASE created\nGO\n"), strVersions, StatusFile, "created");
+
+            Assert.Equal(2, aLines.Count(s => s == "databasecreated=true"));
+            Assert.Single(aLines, s => s.StartsWith("Exception:"));
+            Assert.Equal(new[] { "DbExist=true", "Installed Version=1.1" }, PingServer("getversion", StatusFile, "created"));
+            Assert.Equal(new[] { "scriptexecuted=true" }, PingServer("runscript", "created", Script("check.sql", "SELECT * FROM vSettings\nGO\nSELECT * FROM Users\nGO\n"), StatusFile));
+        }
+
+        [Fact]
+        public void UpgradeDatabaseRunsOnlyNewerFolders()
+        {
+            string strVersions = VersionsFolder();
+            PingServer("createdatabase", Script("create.sql", "CREATE DATABASE upgraded\nGO\n"), strVersions, StatusFile, "upgraded");
+            Directory.CreateDirectory(Path.Combine(strVersions, "1.1", "sp_RTM"));
+            Script("versions/1.1/Tables/Update.sql", "UPDATE InstallSettings SET sServerVersion = '1.1'\nGO\n");
+
+            // 1.0 run again would fail on its CREATE TABLE and log an Exception: line.
+            Assert.Equal(new[] { "databasecreated=true" }, PingServer("upgradedatabase", "", strVersions, StatusFile, "upgraded", "1.0", "1.1"));
+            Assert.Equal(new[] { "DbExist=true", "Installed Version=1.1" }, PingServer("getversion", StatusFile, "upgraded"));
+        }
+
+        [Fact]
+        public void GetDbFileLocationGivesMastersFolderAndVersion()
+        {
+            string[] aLines = PingServer("getdbfilelocation", StatusFile);
+
+            Assert.Equal("dbfilepath=" + server.strDataFolder, aLines[0]);
+            Assert.StartsWith("version=", aLines[1]);
+        }
+
+        [Fact]
+        public void GetVersionOfMissingDatabaseGivesDbExistFalse()
+        {
+            Assert.Equal(new[] { "DbExist=false" }, PingServer("getversion", StatusFile, "missing"));
+        }
+
+        [Fact]
+        public void RunScriptRunsEachBatchAndStopsAtAFailingOne()
+        {
+            PingServer("runscript", "master", Script("create.sql", "CREATE DATABASE scripted\nGO\n"), StatusFile);
+
+            Assert.Equal(new[] { "scriptexecuted=true" }, PingServer("runscript", "scripted", Script("run.sql", "CREATE TABLE InstallSettings (sServerVersion nvarchar(20))\nGO\nINSERT INTO InstallSettings VALUES ('2.0')\nGO\n"), StatusFile));
+            Assert.Equal(new[] { "DbExist=true", "Installed Version=2.0" }, PingServer("getversion", StatusFile, "scripted"));
+            Assert.Equal(new[] { "scriptexecuted=false" }, PingServer("runscript", "scripted", Script("fail.sql", "no such statement\nGO\n"), StatusFile));
+        }
+    }
+}
