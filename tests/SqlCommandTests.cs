@@ -107,7 +107,7 @@ namespace Tests
             string[] aLines = PingServer("getdbfilelocation", StatusFile);
 
             Assert.Equal("dbfilepath=" + server.strDataFolder, aLines[0]);
-            Assert.StartsWith("version=", aLines[1]);
+            Assert.Equal("version=15", aLines[1]);
         }
 
         [Fact]
@@ -121,7 +121,7 @@ namespace Tests
         {
             PingServer("runscript", "master", Script("create.sql", "CREATE DATABASE scripted\nGO\n"), StatusFile);
 
-            Assert.Equal(new[] { "scriptexecuted=true" }, PingServer("runscript", "scripted", Script("run.sql", "CREATE TABLE InstallSettings (sServerVersion nvarchar(20))\nGO\nINSERT INTO InstallSettings VALUES ('2.0')\nGO\n"), StatusFile));
+            Assert.Equal(new[] { "scriptexecuted=true" }, PingServer("runscript", "scripted", Script("run.sql", "-- a comment line does not hide the rest of its batch\nCREATE TABLE InstallSettings (sServerVersion nvarchar(20))\nGO\nINSERT INTO InstallSettings VALUES ('2.0')\nGO\n"), StatusFile));
             Assert.Equal(new[] { "DbExist=true", "Installed Version=2.0" }, PingServer("getversion", StatusFile, "scripted"));
             Assert.Equal(new[] { "scriptexecuted=false" }, PingServer("runscript", "scripted", Script("fail.sql", "no such statement\nGO\n"), StatusFile));
         }

@@ -224,9 +224,8 @@ namespace PingServer
                 sda.Fill(ds,"SQLVersion");
                 
                 strVersion = ds.Tables["SQLVersion"].Rows[0][0].ToString();
-                // Keeps only the first character of the product version, so a two-digit major
-                // version such as 10 or 11 is reported as "1".
-                strVersion = strVersion.Substring(0,1);
+                // Keeps the major version, the text before the first dot.
+                strVersion = strVersion.Split('.')[0];
                 
 				conn.Close();				 				
 				writeTOFile("dbfilepath=" + s,strFile);
@@ -317,9 +316,8 @@ namespace PingServer
 					}
 					else
 					{ 
-						// Lines are joined with spaces rather than newlines, so a "--" comment in
-						// a batch hides the rest of that batch.
-						strCurrentBlock.Append(str + " ");
+						// Lines are joined with line breaks, so a "--" comment ends at its line.
+						strCurrentBlock.AppendLine(str);
 					} 
 				}			
 					
@@ -381,7 +379,7 @@ namespace PingServer
 					}
 					else
 					{
-						strCurrentBlock.Append(str + " ");
+						strCurrentBlock.AppendLine(str);
 					}
 				  }				
 				  
@@ -521,7 +519,7 @@ namespace PingServer
                         }
                         else
                         {
-                            strCurrentBlock.Append(str + " ");
+                            strCurrentBlock.AppendLine(str);
                         }
                     }
                 }
@@ -554,7 +552,7 @@ namespace PingServer
                         }
                         else
                         {
-                            strCurrentBlock.Append(str + " ");
+                            strCurrentBlock.AppendLine(str);
                         }
                     }
                 }
