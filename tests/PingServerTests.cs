@@ -25,11 +25,13 @@ namespace Tests
         [Fact]
         public void PingServerAtUncPathGivesStatus0()
         {
+            string[] aLines;
             using (Process listener = Run.Stub(out int port, "ping"))
             {
-                Assert.Equal(new[] { "Status=0" }, Run.Mono("PingServer", StatusFile, null, "pingserver", "\\\\127.0.0.1\\RTM", port.ToString(), StatusFile));
+                aLines = Run.Mono("PingServer", StatusFile, null, "pingserver", "\\\\127.0.0.1\\RTM", port.ToString(), StatusFile);
                 listener.Kill();
             }
+            Assert.Equal(new[] { "Status=0" }, aLines);
         }
 
         [Fact]
@@ -43,11 +45,13 @@ namespace Tests
             int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
             closed.Stop();
 
+            string[] aLines;
             using (Process listener = Run.Stub(out int port, "ping"))
             {
-                Assert.Equal(new[] { "Status=0" }, Run.Mono("PingServer", StatusFile, environment, "pingserver", "Z:", port.ToString(), StatusFile));
+                aLines = Run.Mono("PingServer", StatusFile, environment, "pingserver", "Z:", port.ToString(), StatusFile);
                 listener.Kill();
             }
+            Assert.Equal(new[] { "Status=0" }, aLines);
             Assert.Equal(new[] { "Status=0", "Status=1" }, Run.Mono("PingServer", StatusFile, environment, "pingserver", "Z:", closedPort.ToString(), StatusFile));
         }
     }

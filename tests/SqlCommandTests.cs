@@ -66,12 +66,14 @@ namespace Tests
             File.Delete(StatusFile);
             Assert.Equal(new[] { "connstatus=false" }, Run.Mono("PingServer", StatusFile, null, "testconnection", server.strServer, "sa", "wrong", StatusFile));
 
+            string[] aLines;
             using (Process noPassword = Run.Stub(out int port, "sql", "installer", "", Path.Combine(strFolder, "data"), "15.0.2000.5"))
             {
                 File.Delete(StatusFile);
-                Assert.Equal(new[] { "connstatus=true" }, Run.Mono("PingServer", StatusFile, null, "testconnection", "127.0.0.1," + port, "installer", StatusFile));
+                aLines = Run.Mono("PingServer", StatusFile, null, "testconnection", "127.0.0.1," + port, "installer", StatusFile);
                 noPassword.Kill();
             }
+            Assert.Equal(new[] { "connstatus=true" }, aLines);
         }
 
         [Fact]
