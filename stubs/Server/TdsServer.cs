@@ -209,11 +209,10 @@ namespace Stubs
 
             try
             {
-                if (Regex.IsMatch(strSql, @"\bmaster\.dbo\.sysdatabases\b", RegexOptions.IgnoreCase))
-                {
-                    strSql = Regex.Replace(strSql, @"\bmaster\.dbo\.sysdatabases\b", "temp.sysdatabases", RegexOptions.IgnoreCase);
+                string strTranslated = Regex.Replace(strSql, @"\bmaster\.dbo\.sysdatabases\b", "temp.sysdatabases", RegexOptions.IgnoreCase);
+                if (strTranslated != strSql)
                     FillSysDatabases(sqlConn);
-                }
+                strSql = strTranslated;
                 match = Regex.Match(strSql, @"\bSELECT\s+TOP\s+(\d+)", RegexOptions.IgnoreCase);
                 if (match.Success)
                     strSql = strSql.Remove(match.Index, match.Length).Insert(match.Index, "SELECT ").TrimEnd(';', ' ') + " LIMIT " + match.Groups[1].Value;
