@@ -24,11 +24,10 @@ namespace Tests
         [Fact]
         public void RewritesTwelfthFieldInHexWhereThirteenthIsZero()
         {
-            string strFile = SettingsFile("1,2,3,4,5,6,7,8,9,10,11,AB,0", "", "1,2,3,4,5,6,7,8,9,10,11,secret,1");
+            string strFile = SettingsFile("1,2,3,4,5,6,7,8,9,10,11,AB,0", "", "1,2,3,4,5,6,7,8,9,10,11,secret,1", "1,2,3,4,5,6,7,8,9,10,open,,0");
 
             Assert.Equal(new[] { "Status=0" }, Run.Mono("WlanFile", StatusFile, Registry, StatusFile));
-            Assert.Equal(new HashSet<string> { "1,2,3,4,5,6,7,8,9,10,11,41 42 ,0", "1,2,3,4,5,6,7,8,9,10,11,secret,1" }, new HashSet<string>(File.ReadAllLines(strFile)));
-            Assert.Equal(2, File.ReadAllLines(strFile).Length);
+            Assert.Equal(new[] { "1,2,3,4,5,6,7,8,9,10,11,41 42 ,0", "1,2,3,4,5,6,7,8,9,10,11,secret,1", "1,2,3,4,5,6,7,8,9,10,open,,0" }, File.ReadAllLines(strFile));
         }
 
         [Fact]

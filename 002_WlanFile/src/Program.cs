@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Specialized;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
@@ -10,7 +11,7 @@ namespace WlanFile
     {
         static void Main(string[] args)
         {
-            Hashtable htFilename = null;
+            OrderedDictionary htFilename = null;
             FileStream fsRead = null;
             StreamReader srReader = null;
             FileStream fs = null;
@@ -37,7 +38,7 @@ namespace WlanFile
                     {
                         fsRead = new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         srReader = new StreamReader(fsRead);
-                        htFilename = new Hashtable();
+                        htFilename = new OrderedDictionary();
                         while (srReader.Peek() > -1)
                         {
                             string sFileName = srReader.ReadLine();
@@ -50,7 +51,7 @@ namespace WlanFile
                                 if (myArray[12].Trim().Equals("0"))
                                 {
                                     string sText = FormatTextToHex(myArray[11]);
-                                    myArray[11] = myArray[11].Replace(myArray[11], sText);
+                                    myArray[11] = sText;
                                     StringBuilder sbData = new StringBuilder();
                                     for (int i = 0; i < myArray.Length; i++)
                                     {
@@ -78,8 +79,7 @@ namespace WlanFile
                         fs = new FileStream(sFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                         sw = new StreamWriter(fs, Encoding.UTF8);
 
-                        // Lines are written in Hashtable enumeration order, and blank lines are
-                        // dropped.
+                        // Lines are written in their original order, and blank lines are dropped.
                         foreach (DictionaryEntry slide in htFilename)
                         {
                             sw.WriteLine(slide.Value.ToString());
