@@ -51,11 +51,11 @@ namespace Tests
             return strFile;
         }
 
-        /// <summary>A versions folder with 1.0, which makes InstallSettings with a row, and a view.</summary>
+        /// <summary>A versions folder with 9.0, which makes InstallSettings with a row, and a view.</summary>
         string VersionsFolder()
         {
-            Script("versions/1.0/Tables/InstallSettings.sql", "CREATE TABLE InstallSettings (sServerVersion nvarchar(20))\nGO\nINSERT INTO InstallSettings VALUES ('1.0')\nGO\n");
-            Script("versions/1.0/sp_RTM/vSettings.sql", "CREATE VIEW vSettings AS SELECT sServerVersion FROM InstallSettings\nGO\n");
+            Script("versions/9.0/Tables/InstallSettings.sql", "CREATE TABLE InstallSettings (sServerVersion nvarchar(20))\nGO\nINSERT INTO InstallSettings VALUES ('9.0')\nGO\n");
+            Script("versions/9.0/sp_RTM/vSettings.sql", "CREATE VIEW vSettings AS SELECT sServerVersion FROM InstallSettings\nGO\n");
             return Path.Combine(strFolder, "versions");
         }
 
@@ -80,27 +80,33 @@ namespace Tests
         public void CreateDatabaseRunsEveryVersionFolderAndGoesOnAfterAFailingBatch()
         {
             string strVersions = VersionsFolder();
-            Directory.CreateDirectory(Path.Combine(strVersions, "1.1", "sp_RTM"));
-            Script("versions/1.1/Tables/Users.sql", "CREATE TABLE Users (sName nvarchar(20))\nGO\nno such statement\nGO\nUPDATE InstallSettings SET sServerVersion = '1.1'\nGO\n");
+            // 10.0 runs after 9.0, whose table it updates.
+            Directory.CreateDirectory(Path.Combine(strVersions, "10.0", "sp_RTM"));
+            Script("versions/10.0/Tables/Users.sql", "CREATE TABLE Users (sName nvarchar(20))\nGO\nno such statement\nGO\nUPDATE InstallSettings SET sServerVersion = '10.0'\nGO\n");
             string[] aLines = PingServer("createdatabase", Script("create.sql", "CREATE DATABASE created\nGO\n"), strVersions, StatusFile, "created");
 
             Assert.Equal(2, aLines.Count(s => s == "databasecreated=true"));
             Assert.Single(aLines, s => s.StartsWith("Exception:"));
-            Assert.Equal(new[] { "DbExist=true", "Installed Version=1.1" }, PingServer("getversion", StatusFile, "created"));
+            Assert.Equal(new[] { "DbExist=true", "Installed Version=10.0" }, PingServer("getversion", StatusFile, "created"));
             Assert.Equal(new[] { "scriptexecuted=true" }, PingServer("runscript", "created", Script("check.sql", "SELECT * FROM vSettings\nGO\nSELECT * FROM Users\nGO\n"), StatusFile));
         }
 
         [Fact]
-        public void UpgradeDatabaseRunsOnlyNewerFolders()
+        public void UpgradeDatabaseRunsOnlyNewerFoldersInVersionOrder()
         {
             string strVersions = VersionsFolder();
             PingServer("createdatabase", Script("create.sql", "CREATE DATABASE upgraded\nGO\n"), strVersions, StatusFile, "upgraded");
-            Directory.CreateDirectory(Path.Combine(strVersions, "1.1", "sp_RTM"));
-            Script("versions/1.1/Tables/Update.sql", "UPDATE InstallSettings SET sServerVersion = '1.1'\nGO\n");
+            Directory.CreateDirectory(Path.Combine(strVersions, "9.9", "sp_RTM"));
+            Script("versions/9.9/Tables/Update.sql", "UPDATE InstallSettings SET sServerVersion = '9.9'\nGO\n");
+            Script("versions/9.10/Tables/Update.sql", "UPDATE InstallSettings SET sServerVersion = '9.10'\nGO\n");
 
-            // 1.0 run again would fail on its CREATE TABLE and log an Exception: line.
-            Assert.Equal(new[] { "databasecreated=true" }, PingServer("upgradedatabase", "", strVersions, StatusFile, "upgraded", "1.0", "1.1"));
-            Assert.Equal(new[] { "DbExist=true", "Installed Version=1.1" }, PingServer("getversion", StatusFile, "upgraded"));
+            // 9.0 run again would fail on its CREATE TABLE and log an Exception: line; 9.10 has no
+            // sp_RTM folder, which is logged after its tables ran.
+            string[] aLines = PingServer("upgradedatabase", "", strVersions, StatusFile, "upgraded", "9.0", "9.10");
+            Assert.Equal("databasecreated=true", aLines[0]);
+            Assert.StartsWith("Exception in UpdateDatabaseMethod: ", aLines[1]);
+            Assert.Equal(2, aLines.Length);
+            Assert.Equal(new[] { "DbExist=true", "Installed Version=9.10" }, PingServer("getversion", StatusFile, "upgraded"));
         }
 
         [Fact]

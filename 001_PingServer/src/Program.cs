@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Text;
 using System.Data;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets; 
 
@@ -203,10 +204,10 @@ namespace PingServer
 			string strVersion=null;  
 			string strFile;
 			strFile=args[4]; 
-			
+			SqlConnection conn=null;
 			try
 			{		
-				SqlConnection conn = new SqlConnection(GetConnectionString(args[1],args[2],args[3],"master"));				
+				conn = new SqlConnection(GetConnectionString(args[1],args[2],args[3],"master"));				
 				conn.Open();				
 				DataSet ds = new DataSet();				
 				string strQuery = "SELECT filename from master.dbo.sysdatabases where name = 'master'";
@@ -237,6 +238,11 @@ namespace PingServer
 				writeTOFile("Ex in GetDBFileLoc(): "+ ex.ToString(),strFile);       
 				System.Console.WriteLine("Ex in GetDBFileLoc(): "+ ex.ToString());  
 			}		
+			finally
+			{
+				if( conn!=null  && conn.State==ConnectionState.Open)
+					conn.Close();
+			}
 		} 
 		 
 		public static string getVersion(string [] args )
@@ -285,6 +291,7 @@ namespace PingServer
 		{
 			string strFile=args[ 6];
 			string sDatabaseForQuery=args[ 4];          
+			SqlConnection sqlConn = null;
 			try
 			{						
 
@@ -294,7 +301,7 @@ namespace PingServer
 				string str = null;
 				SqlCommand sqlComm = null;
 		 
-				SqlConnection sqlConn = new SqlConnection(GetConnectionString(args[1],args[2],args[3],sDatabaseForQuery)); 				
+				sqlConn = new SqlConnection(GetConnectionString(args[1],args[2],args[3],sDatabaseForQuery)); 				
 				sqlConn.Open(); 
 				System.Console.WriteLine("connection open"); 
                 // Statements are split on lines holding only GO, any case, with surrounding spaces
@@ -333,6 +340,13 @@ namespace PingServer
 				System.Console.WriteLine("Exception:"+ ex.ToString());	
 				writeTOFile("scriptexecuted=false",strFile);	
 			}			
+			finally 
+			{ 
+				if( streamReader != null)
+					streamReader.Close();   
+				if( sqlConn!=null  && sqlConn.State==ConnectionState.Open)
+					sqlConn.Close();
+			}
 		} 
 		 
 		
@@ -397,9 +411,8 @@ namespace PingServer
                   {
                        aVersions.Add(dir.Name);
                   }
-                  // Folder names sort as plain strings, so "10.0" comes before "9.0"; folders must
-                  // be named so that text order matches version order.
-                  aVersions.Sort();
+                  // Folder names sort as versions, so "9.0" comes before "10.0".
+                  aVersions.Sort(Comparer<object>.Create(CompareVersions));
                   for (int j = 0; j < aVersions.Count; j++)
                   {
                       System.Console.WriteLine("Directory Name: " + aVersions[j]);
@@ -458,8 +471,8 @@ namespace PingServer
                         aVersions.Add(dir.Name);                        
                     }
                 }
-                // The sort is ordinal text order, not Version order, so "1.10" runs before "1.9".
-                aVersions.Sort();
+                // The sort is Version order, so "1.9" runs before "1.10".
+                aVersions.Sort(Comparer<object>.Create(CompareVersions));
                 for (int j = 0; j < aVersions.Count; j++)
                 {
                     System.Console.WriteLine("Upgrade Directory: " + aVersions[j]);
@@ -493,8 +506,6 @@ namespace PingServer
                 FileInfo[] fileList = dirinfo.GetFiles("*.sql");
                 foreach (FileInfo file in fileList)
                 {
-                    // A new reader is opened for each file, but only the last one is closed in
-                    // finally.
                     streamReader = new StreamReader(file.FullName);
                     System.Console.WriteLine("Executing " + file.FullName);
                     while ((str = streamReader.ReadLine()) != null)
@@ -522,6 +533,7 @@ namespace PingServer
                             strCurrentBlock.AppendLine(str);
                         }
                     }
+                    streamReader.Close();
                 }
 
                 dirinfo = new DirectoryInfo(args[5] + "\\" + sVersion + "\\sp_RTM"); ;
@@ -555,14 +567,16 @@ namespace PingServer
                             strCurrentBlock.AppendLine(str);
                         }
                     }
+                    streamReader.Close();
                 }
                 // Written once per version folder applied, so the status file can hold several
                 // databasecreated=true lines. A missing Tables or sp_RTM folder throws, and that
-                // is logged only to the console.
+                // is logged to the status file as well.
                 writeTOFile("databasecreated=true", strFile);
             }
             catch (Exception ex)
             {
+                writeTOFile("Exception in UpdateDatabaseMethod: "+ ex.Message, strFile);
                 System.Console.WriteLine("Exception in UpdateDatabaseMethod: "+ ex.Message);
             }
             finally
@@ -570,6 +584,12 @@ namespace PingServer
                 if (streamReader != null)
                     streamReader.Close();
             }
+        }
+
+        /// <summary>Orders version folder names by their Version, not their text.</summary>
+        private static int CompareVersions(object x, object y)
+        {
+            return new Version(Convert.ToString(x)).CompareTo(new Version(Convert.ToString(y)));
         }
 
 		public static void TestConnection(string strServerName,string strUserName,string strPassword,string strFile)
