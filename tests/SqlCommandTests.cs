@@ -103,9 +103,9 @@ namespace Tests
             // 9.0 run again would fail on its CREATE TABLE and log an Exception: line; 9.10 has no
             // sp_RTM folder, which is logged after its tables ran.
             string[] aLines = PingServer("upgradedatabase", "", strVersions, StatusFile, "upgraded", "9.0", "9.10");
+            Assert.Equal(2, aLines.Length);
             Assert.Equal("databasecreated=true", aLines[0]);
             Assert.StartsWith("Exception in UpdateDatabaseMethod: ", aLines[1]);
-            Assert.Equal(2, aLines.Length);
             Assert.Equal(new[] { "DbExist=true", "Installed Version=9.10" }, PingServer("getversion", StatusFile, "upgraded"));
         }
 
