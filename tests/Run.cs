@@ -27,7 +27,7 @@ namespace Tests
         public static string[] Mono(string strProgram, string strStatusFile, IDictionary<string, string> environment, params string[] args)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
-            startInfo.ArgumentList.Add(Path.Combine(strRoot, strProgram == "WlanFile" ? "002_WlanFile" : "001_PingServer", "bin", strConfiguration, "net48", strProgram + ".exe"));
+            startInfo.ArgumentList.Add(Path.Combine(strRoot, strProgram, "bin", strConfiguration, "net48", strProgram + ".exe"));
             foreach (string arg in args)
                 startInfo.ArgumentList.Add(arg);
             startInfo.Environment["MONO_IOMAP"] = "all";
