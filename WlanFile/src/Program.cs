@@ -11,7 +11,7 @@ namespace WlanFile
     {
         static void Main(string[] args)
         {
-            OrderedDictionary htFilename = null;
+            OrderedDictionary odLines = null;
             FileStream fsRead = null;
             StreamReader srReader = null;
             FileStream fs = null;
@@ -22,14 +22,7 @@ namespace WlanFile
                 // Any other argument count does nothing and writes no status file.
                 if (args.Length == 1)
                 {
-                    try
-                    {
-                        strFilePath = args[0];
-                    }
-                    catch (Exception ex)
-                    {
-                        ex = null;
-                    }
+                    strFilePath = args[0];
 
 
                     char[] _SplitChar = new char[] { ',' };
@@ -38,34 +31,34 @@ namespace WlanFile
                     {
                         fsRead = new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         srReader = new StreamReader(fsRead);
-                        htFilename = new OrderedDictionary();
+                        odLines = new OrderedDictionary();
                         while (srReader.Peek() > -1)
                         {
-                            string sFileName = srReader.ReadLine();
-                            if (!sFileName.Trim().Equals(""))
+                            string sLine = srReader.ReadLine();
+                            if (!sLine.Trim().Equals(""))
                             {
-                                string[] myArray = sFileName.Split(_SplitChar);
+                                string[] sFields = sLine.Split(_SplitChar);
                                 // A line with fewer than 13 comma-separated fields throws here,
                                 // which ends the run with Status=1 before the settings file is
                                 // deleted.
-                                if (myArray[12].Trim().Equals("0"))
+                                if (sFields[12].Trim().Equals("0"))
                                 {
-                                    string sText = FormatTextToHex(myArray[11]);
-                                    myArray[11] = sText;
+                                    string sText = FormatTextToHex(sFields[11]);
+                                    sFields[11] = sText;
                                     StringBuilder sbData = new StringBuilder();
-                                    for (int i = 0; i < myArray.Length; i++)
+                                    for (int i = 0; i < sFields.Length; i++)
                                     {
-                                        sbData.Append(myArray[i]);
-                                        if (i != myArray.Length - 1)
+                                        sbData.Append(sFields[i]);
+                                        if (i != sFields.Length - 1)
                                             sbData.Append(",");
                                     }
                                     // Lines are keyed by their own text, so a repeated non-blank
                                     // line makes Add throw and the run reports Status=1.
-                                    htFilename.Add(sFileName, sbData.ToString());
+                                    odLines.Add(sLine, sbData.ToString());
                                 }
                                 else
                                 {
-                                    htFilename.Add(sFileName, sFileName);
+                                    odLines.Add(sLine, sLine);
                                 }
                             }
                         }
@@ -80,9 +73,9 @@ namespace WlanFile
                         sw = new StreamWriter(fs, Encoding.UTF8);
 
                         // Lines are written in their original order, and blank lines are dropped.
-                        foreach (DictionaryEntry slide in htFilename)
+                        foreach (DictionaryEntry entry in odLines)
                         {
-                            sw.WriteLine(slide.Value.ToString());
+                            sw.WriteLine(entry.Value.ToString());
                         }
 
                         sw.Close();
@@ -136,16 +129,16 @@ namespace WlanFile
         ///Returns the value in string
         private static string ReadRegistrySettings()
         {
-            RegistryKey GetregRootKey = null;
-            string getKeyValue = "";
+            RegistryKey regRootKey = null;
+            string sKeyValue = "";
             try
             {
                 // OpenSubKey returns null when the key is absent, so the next line throws and the
                 // caller reports Status=1.
-                GetregRootKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\RTM");
-                getKeyValue = GetregRootKey.GetValue("InstallationPath").ToString();
-                getKeyValue += "\\Common\\WLANSettings.txt";
-                return getKeyValue;
+                regRootKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\RTM");
+                sKeyValue = regRootKey.GetValue("InstallationPath").ToString();
+                sKeyValue += "\\Common\\WLANSettings.txt";
+                return sKeyValue;
             }
             catch (Exception ex)
             {
@@ -153,11 +146,11 @@ namespace WlanFile
             }
             finally
             {
-                if (GetregRootKey != null)
-                    GetregRootKey.Close();
+                if (regRootKey != null)
+                    regRootKey.Close();
             }
         }
-        private static void writeTOFile(string p, string strFilePath)
+        private static void writeTOFile(string strText, string strFilePath)
         {
             FileStream file = null;
             StreamWriter writer = null;
@@ -168,7 +161,7 @@ namespace WlanFile
                 // latest status.
                 file = fileObj.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                 writer = new StreamWriter(file);
-                writer.Write(p);
+                writer.Write(strText);
                 writer.Flush();
 
             }
