@@ -51,7 +51,6 @@ namespace PingServer
 					
 					string strResponse=string.Empty;
 					
-					Socket socket=new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp );                               	
 					TcpClient tcpClient = new TcpClient(ip,Convert.ToInt32(port));             	
 					networkStream = tcpClient.GetStream(); 
 					streamReader = new StreamReader(networkStream );  
@@ -79,8 +78,8 @@ namespace PingServer
 				 {
 					 strFile=args[1];
                      string strHostName = Dns.GetHostName();
-                     IPHostEntry strIPAdress = Dns.GetHostByName(strHostName);
-                     IPAddress[] addr = strIPAdress.AddressList ;
+                     IPHostEntry objHostEntry = Dns.GetHostByName(strHostName);
+                     IPAddress[] addr = objHostEntry.AddressList ;
                     
                      if(addr.Length ==0)
                      {
@@ -200,7 +199,7 @@ namespace PingServer
 		
 		public static void GetDBFileLoc(string [] args)
 		{   
-			string s =null;
+			string strDBFilePath =null;
 			string strVersion=null;  
 			string strFile;
 			strFile=args[4]; 
@@ -214,10 +213,10 @@ namespace PingServer
 				SqlDataAdapter sda = new SqlDataAdapter(strQuery,conn);				
 				sda.Fill( ds,"master");
 			    
-                s = ds.Tables["master"].Rows[0][0].ToString();				
+                strDBFilePath = ds.Tables["master"].Rows[0][0].ToString();				
 				// Keeps the folder that holds master's data file, cutting off the last backslash
 				// and the file name.
-				s = s.Substring(0,s.LastIndexOf("\\"));
+				strDBFilePath = strDBFilePath.Substring(0,strDBFilePath.LastIndexOf("\\"));
                
                 strQuery = "select SERVERPROPERTY('productversion')";
                 
@@ -229,7 +228,7 @@ namespace PingServer
                 strVersion = strVersion.Split('.')[0];
                 
 				conn.Close();				 				
-				writeTOFile("dbfilepath=" + s,strFile);
+				writeTOFile("dbfilepath=" + strDBFilePath,strFile);
                 writeTOFile("version=" + strVersion,strFile);
                			 
 			}
@@ -259,7 +258,6 @@ namespace PingServer
 				objDbCon=new SqlConnection(GetConnectionString(args[1],args[2],args[3],sDatabaseForQuery));				
 				objDbCon.Open();   		
 	
-				DataSet objDs=new DataSet();
                 string strQuery = "SELECT top 1(sServerVersion) from InstallSettings";
 				SqlCommand cmd = new SqlCommand(strQuery,objDbCon);
                 SqlDataReader rdr = cmd.ExecuteReader();
@@ -536,7 +534,7 @@ namespace PingServer
                     streamReader.Close();
                 }
 
-                dirinfo = new DirectoryInfo(args[5] + "\\" + sVersion + "\\sp_RTM"); ;
+                dirinfo = new DirectoryInfo(args[5] + "\\" + sVersion + "\\sp_RTM");
                 fileList = dirinfo.GetFiles("*.sql");
                 foreach (FileInfo file in fileList)
                 {
@@ -651,7 +649,7 @@ namespace PingServer
 			}
 		}
 
-		private static void writeTOFile(string p, string strFilePath) 
+		private static void writeTOFile(string strText, string strFilePath) 
 		{ 
 			FileStream objFs = null;
 			StreamWriter objStreamWriter = null;
@@ -662,7 +660,7 @@ namespace PingServer
 				// file, and other processes can read it while it is open.
 				objFs = objFileInfo.Open(FileMode.Append, FileAccess.Write, FileShare.ReadWrite); 
 				objStreamWriter = new StreamWriter(objFs); 
-				objStreamWriter.WriteLine(p); 
+				objStreamWriter.WriteLine(strText); 
 				objStreamWriter.Flush(); 
 			}
 			catch(Exception ex)
