@@ -44,10 +44,10 @@ namespace PingServer
 					 strFileName=strFile;
 
 					// A mapped network drive letter is replaced by its UNC provider path so that
-					// checkIP can pull the host name out of it; a path already starting with a
+					// GetHostFromUNCPath can pull the host name out of it; a path already starting with a
 					// backslash passes through unchanged.
 					ip=GetUNCPath(ip);
-					ip=checkIP(ip); 			  
+					ip=GetHostFromUNCPath(ip); 			  
 					
 					string strResponse=string.Empty;
 					
@@ -630,7 +630,7 @@ namespace PingServer
 
  
 				// DriveType 4 is a network drive in Win32_LogicalDisk; only then is ProviderName
-				// the UNC path. Any WMI failure returns an empty string, which later makes checkIP
+				// the UNC path. Any WMI failure returns an empty string, which later makes GetHostFromUNCPath
 				// throw.
 				if(Convert.ToUInt32(ManagementObj["DriveType"]) == 4)
 				{
@@ -678,7 +678,7 @@ namespace PingServer
 			}
 		} 
 
-		private static string  checkIP(string strIP)
+		private static string  GetHostFromUNCPath(string strIP)
 		{  
 			string strReturnIP = "";
 			// Drops the first two characters, expecting a UNC form such as \\host\share;
