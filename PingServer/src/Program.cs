@@ -44,8 +44,8 @@ namespace PingServer
 					 strFileName=strFile;
 
 					// A mapped network drive letter is replaced by its UNC provider path so that
-					// GetHostFromUNCPath can pull the host name out of it; a path already starting with a
-					// backslash passes through unchanged.
+					// GetHostFromUNCPath can pull the host name out of it; a path already starting
+					// with a backslash passes through unchanged.
 					ip=GetUNCPath(ip);
 					ip=GetHostFromUNCPath(ip); 			  
 					
@@ -630,8 +630,8 @@ namespace PingServer
 
  
 				// DriveType 4 is a network drive in Win32_LogicalDisk; only then is ProviderName
-				// the UNC path. Any WMI failure returns an empty string, which later makes GetHostFromUNCPath
-				// throw.
+				// the UNC path. Any WMI failure returns an empty string, which later makes
+				// GetHostFromUNCPath throw.
 				if(Convert.ToUInt32(ManagementObj["DriveType"]) == 4)
 				{
 					return Convert.ToString(ManagementObj["ProviderName"]);
